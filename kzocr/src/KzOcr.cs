@@ -25,10 +25,10 @@ internal static class KzOcr
 	const int MaxTextPerBox = 1000;
 	const int MaxOutputBytes = 5 * 1000 * 1000;
 	const long MaxInputBytes = 50L * 1000 * 1000;
-	const double MaxPixels = 400 * 1000 * 1000; // decoded image, about 1.6 GB RGBA,
+	const double MaxPixels = 400 * 1000 * 1000; // decoded image, about 1.6 GB RGBA
 	const double RenderDpi = 300; // PDF pages are rendered at at most this resolution
-	const double ColumnGap = 1.5;
 	// two-page spreads OCR cleanly without one box running across two columns of text
+	const double ColumnGap = 1.5;
 
 	class Fail : Exception
 	{
